@@ -223,7 +223,7 @@ namespace Unity4Build
         public void Paste(FileStream fs, string folder) {
             bool ConstFile = false;
             string path = "";
-            path = folder + @"\" + FileName;
+            path = folder + @"/" + FileName;
             Assembly a = Assembly.GetExecutingAssembly();
 
             // 폰트파일 처리 //

@@ -8,6 +8,7 @@ using BigEndianUnit;
 using System.Net;
 using LumenWorks.Framework.IO.Csv;
 using System.Data;
+using System.Configuration;
 
 namespace Unity4Decoder
 {
@@ -23,9 +24,9 @@ namespace Unity4Decoder
             Console.WriteLine("---인터넷에 접속 중---");
 
             Console.WriteLine("다운로드 중: 버전 정보");
-            wc.DownloadFile("https://docs.google.com/document/u/0/export?format=txt&id=VERSION_DOCUMENT_ID", filename);
+            wc.DownloadFile(ConfigurationManager.AppSettings["VersionUrl"], filename);
             Console.WriteLine("다운로드 중: 번역물");
-            wc.DownloadFile("https://docs.google.com/spreadsheets/u/0/d/TRANSLATION_SHEET_ID/export?format=csv&id=TRANSLATION_SHEET_ID&gid=TRANSLATION_SHEET_GID", csvfilename);
+            wc.DownloadFile(ConfigurationManager.AppSettings["TranslationUrl"], csvfilename);
             Console.WriteLine("서버에서 정보를 불러왔습니다.\n\n---버전정보---");
             using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
@@ -38,17 +39,17 @@ namespace Unity4Decoder
             try
             {
                 Console.WriteLine("1. 한국어 폰트를 적용합니다");
-                Decode(@"DungeonoftheEndless_Data\sharedassets2.assets");
+                Decode(@"DungeonoftheEndless_Data/sharedassets2.assets");
                 Console.Write(".");
-                Packing(@"DungeonoftheEndless_Data\sharedassets2.assets");
+                Packing(@"DungeonoftheEndless_Data/sharedassets2.assets");
                 Console.Write(".");
-                Decode(@"DungeonoftheEndless_Data\sharedassets3.assets");
+                Decode(@"DungeonoftheEndless_Data/sharedassets3.assets");
                 Console.Write(".");
-                Packing(@"DungeonoftheEndless_Data\sharedassets3.assets");
+                Packing(@"DungeonoftheEndless_Data/sharedassets3.assets");
                 Console.Write(".");
-                Decode(@"DungeonoftheEndless_Data\sharedassets4.assets");
+                Decode(@"DungeonoftheEndless_Data/sharedassets4.assets");
                 Console.Write(".");
-                Packing(@"DungeonoftheEndless_Data\sharedassets4.assets");
+                Packing(@"DungeonoftheEndless_Data/sharedassets4.assets");
                 Console.Write(".");
                 Directory.Delete("sharedassets2", true);
                 Console.Write(".");
@@ -58,7 +59,7 @@ namespace Unity4Decoder
                 Console.Write(".\n");
 
                 Console.WriteLine("2. 번역된 텍스트를 적용합니다");
-                XmlUpdateFromCSV(AppDomain.CurrentDomain.BaseDirectory+@"Public\Localization\english\ED_Localization_Locales.xml", csvfilename);
+                XmlUpdateFromCSV(AppDomain.CurrentDomain.BaseDirectory+@"Public/Localization/english/ED_Localization_Locales.xml", csvfilename);
                 Console.Write(".");
                 File.Delete(csvfilename);
                 Console.Write(".");
@@ -184,7 +185,7 @@ namespace Unity4Decoder
                 {
                     ReadFilesIndex RFI = new ReadFilesIndex(RAH, STARTPOS, i, info);
                     long GoToPath = RFI.Read(fs);
-                    FileStream fsr = new FileStream(arg + "\\" + RFI.FileName, FileMode.Create, FileAccess.Write);
+                    FileStream fsr = new FileStream(arg + "/" + RFI.FileName, FileMode.Create, FileAccess.Write);
                     BinaryWriter bw = new BinaryWriter(fsr);
                     BinaryReader br = new BinaryReader(fs);
                     fs.Seek(RFI.realOffset, SeekOrigin.Begin);
@@ -210,10 +211,10 @@ namespace Unity4Decoder
                 info.Close();
                 f_info.Close();
             }
-            DirectoryInfo folder_patch = new DirectoryInfo(arg + @"\patch");
+            DirectoryInfo folder_patch = new DirectoryInfo(arg + @"/patch");
             if (!folder_patch.Exists)
                 folder_patch.Create();
-            new FileStream(arg + @"\patch\이곳에-패치를_원하는_파일을_(파일명.타입)_형식으로_두세요-()는빼고.txt", FileMode.Create, FileAccess.Write).Close();
+            new FileStream(arg + @"/patch/이곳에-패치를_원하는_파일을_(파일명.타입)_형식으로_두세요-()는빼고.txt", FileMode.Create, FileAccess.Write).Close();
         }
         /// <summary>
         /// Recreates the asset file from scratch with FileMode.Create, so the original is lost from
