@@ -256,7 +256,8 @@ namespace Unity4Build
             byte[] TextByte;
             // For types 0xFFFFFFFE and 0xFFFFFFFF, the four bytes at offset 20 of the bundled
             // asset are overwritten with the same four bytes from the game's extracted file. The
-            // result is staged through a temp file, and fsr then points at that temp file.
+            // result is staged through a temp file, and fsr then points at that temp file, which is
+            // deleted when fsr is closed.
             if((Type == 0xFFFFFFFE || Type == 0xFFFFFFFF) & ConstFile)
             {
                 BinaryReader br1 = new BinaryReader(fsr);
@@ -278,7 +279,7 @@ namespace Unity4Build
                 br3.Close();
                 br1.Close();
 
-                fsr = new FileStream(tempfile, FileMode.Open, FileAccess.Read);
+                fsr = new FileStream(tempfile, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
             }
             // This runs on the temp file made above and does the same splice at offset 44, so both
             // fields at 20 and 44 come from the game's file.
@@ -301,7 +302,7 @@ namespace Unity4Build
                 br3.Close();
                 br1.Close();
 
-                fsr = new FileStream(tempfile, FileMode.Open, FileAccess.Read);
+                fsr = new FileStream(tempfile, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
             }
             BinaryReader br = new BinaryReader(fsr);
             
