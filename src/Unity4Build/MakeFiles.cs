@@ -222,8 +222,7 @@ namespace Unity4Build
         /// </summary>
         public void Paste(FileStream fs, string folder) {
             bool ConstFile = false;
-            string path = "";
-            path = folder + @"/" + FileName;
+            string path = folder + @"/" + FileName;
             Assembly a = Assembly.GetExecutingAssembly();
 
             // 폰트파일 처리 //
@@ -243,7 +242,7 @@ namespace Unity4Build
             {
                 if (Name == "Font Texture" || Name == "Fontin60" || Name == "Fontin60Texture" || Name == "gnyrwn971")
                 {
-                    if (Type == 28 || Type == (uint)0x80 || Type == 0xFFFFFFFF)
+                    if (Type == 28 || Type == 0x80 || Type == 0xFFFFFFFF)
                         ConstFile = true;
                 }
             }

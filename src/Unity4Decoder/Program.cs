@@ -100,7 +100,7 @@ namespace Unity4Decoder
                 {
                     // Each match overwrites foundAt, so the last "</D" in the file wins. The value
                     // is the byte offset of the '<' in that tag.
-                    foundAt = step - Encoding.UTF8.GetByteCount(Convert.ToString("</Da"));
+                    foundAt = step - Encoding.UTF8.GetByteCount("</Da");
                 }
                 tmp = i;
             }
@@ -191,7 +191,7 @@ namespace Unity4Decoder
                     fs.Seek(RFI.realOffset, SeekOrigin.Begin);
                     // Sizes that do not fit an int end the whole decode early, leaving the info
                     // file without its trailing bytes.
-                    if (RFI.Size >= 2147483647)
+                    if (RFI.Size >= int.MaxValue)
                         return;
                     byte[] TextByte = br.ReadBytes((int)RFI.Size);
                     bw.Write(TextByte, 0, TextByte.Length);
@@ -205,7 +205,7 @@ namespace Unity4Decoder
                 for (long i = LastINDEX_POS; i < RAH.Base_Off; i++)
                 {
                     byte INFO_b = new BinaryReader(fs).ReadByte();
-                    RAH.INFO += (Convert.ToString(INFO_b.ToString("X2")));
+                    RAH.INFO += INFO_b.ToString("X2");
                 }
                 info.WriteLine(RAH.INFO);
                 info.Close();

@@ -251,10 +251,8 @@ namespace Unity4Read
                 // Length-prefixed UTF-8: a 4-byte byte count, then that many bytes. ReadBytes
                 // returns fewer bytes at end of stream.
                 NameCharTotal = br.ReadUInt32();
-                byte[] InByte = new byte[NameCharTotal];
-                InByte = br.ReadBytes((int)NameCharTotal);
-                Encoding UTF = Encoding.UTF8;
-                char[] InChar = UTF.GetChars(InByte);
+                byte[] InByte = br.ReadBytes((int)NameCharTotal);
+                char[] InChar = Encoding.UTF8.GetChars(InByte);
                 string ResultName = "";
                 foreach (char n in InChar)
                 {
