@@ -266,16 +266,16 @@ namespace Unity4Build
                 byte[] newBuf = br2.ReadBytes(4);
                 br2.Close();
                 String tempfile = System.IO.Path.GetTempFileName();
-                BinaryWriter br3 = new BinaryWriter(new FileStream(tempfile, FileMode.Create, FileAccess.Write));
+                BinaryWriter bw_temp = new BinaryWriter(new FileStream(tempfile, FileMode.Create, FileAccess.Write));
                 byte[] buf = br1.ReadBytes(20);
-                br3.Write(buf);
-                br3.Write(newBuf);
+                bw_temp.Write(buf);
+                bw_temp.Write(newBuf);
                 br1.ReadBytes(4);
                 // Copies the rest of the resource after skipping the four replaced bytes. The
                 // casts assume the asset is under 2 GB.
                 byte[] buf2 = br1.ReadBytes((int)fsr.Length - (int)fsr.Position);
-                br3.Write(buf2);
-                br3.Close();
+                bw_temp.Write(buf2);
+                bw_temp.Close();
                 br1.Close();
 
                 fsr = new FileStream(tempfile, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
@@ -291,14 +291,14 @@ namespace Unity4Build
                 byte[] newBuf = br2.ReadBytes(4);
                 br2.Close();
                 String tempfile = System.IO.Path.GetTempFileName();
-                BinaryWriter br3 = new BinaryWriter(new FileStream(tempfile, FileMode.Create, FileAccess.Write));
+                BinaryWriter bw_temp = new BinaryWriter(new FileStream(tempfile, FileMode.Create, FileAccess.Write));
                 byte[] buf = br1.ReadBytes(44);
-                br3.Write(buf);
-                br3.Write(newBuf);
+                bw_temp.Write(buf);
+                bw_temp.Write(newBuf);
                 br1.ReadBytes(4);
                 byte[] buf2 = br1.ReadBytes((int)fsr.Length - (int)fsr.Position);
-                br3.Write(buf2);
-                br3.Close();
+                bw_temp.Write(buf2);
+                bw_temp.Close();
                 br1.Close();
 
                 fsr = new FileStream(tempfile, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);

@@ -92,22 +92,22 @@ namespace Unity4Decoder
             // text has multibyte characters.
             long step = 1;
             long foundAt = 0;
-            char tmp = 'E';
+            char previous = 'E';
             foreach (char i in text)
             {
                 step += Encoding.UTF8.GetByteCount(Convert.ToString(i));
-                if (i == 'D' && tmp == '/')
+                if (i == 'D' && previous == '/')
                 {
                     // Each match overwrites foundAt, so the last "</D" in the file wins. The value
                     // is the byte offset of the '<' in that tag.
                     foundAt = step - Encoding.UTF8.GetByteCount("</Da");
                 }
-                tmp = i;
+                previous = i;
             }
             // The file is opened without truncation. If the new tail is shorter than the old one,
             // the old bytes after it remain in the file.
             FileStream fs2 = new FileStream(OriginalXML, FileMode.Open, FileAccess.Write);
-            StreamWriter sr2 = new StreamWriter(fs2);
+            StreamWriter sw = new StreamWriter(fs2);
             fs2.Seek(foundAt, SeekOrigin.Begin);
             DataTable dt = new DataTable();
             using (CsvReader csv = new CsvReader(new StreamReader(CSVFile), true))
@@ -135,9 +135,9 @@ namespace Unity4Decoder
                     // written on the ID column and the closing tag on the Korean column.
                     if (c.ColumnName == "ID" && r["Korean"].ToString() != "")
                     {
-                        sr2.Write("  <LocalizationPair Name=\"");
-                        sr2.Write(r[c].ToString());
-                        sr2.Write("\">");
+                        sw.Write("  <LocalizationPair Name=\"");
+                        sw.Write(r[c].ToString());
+                        sw.Write("\">");
                     }
                     if (c.ColumnName == "Korean" && r[c].ToString() != "")
                     {
@@ -145,13 +145,13 @@ namespace Unity4Decoder
                         // Line breaks inside a translation are normalized to LF; only the line
                         // ending after each pair uses CRLF.
                         x = x.Replace("\r\n", "\n");
-                        sr2.Write(x);
-                        sr2.Write("</LocalizationPair>\r\n");
+                        sw.Write(x);
+                        sw.Write("</LocalizationPair>\r\n");
                     }
                 }
             }
-            sr2.Write("</Datatable>");
-            sr2.Close();
+            sw.Write("</Datatable>");
+            sw.Close();
         }
         /// <summary>
         /// Splits an asset file into one file per entry in a folder named after the file. It
@@ -172,18 +172,18 @@ namespace Unity4Decoder
                     folder.Create();
 
                 long LastINDEX_POS = 0;
-                uint STARTPOS = 1;
-                // STARTPOS is passed on to ReadFilesIndex; it is 0 only for mainData and 1
+                uint Guess_Names = 1;
+                // Guess_Names is passed on to ReadFilesIndex; it is 0 only for mainData and 1
                 // otherwise.
                 if (arg == "mainData")
-                    STARTPOS = 0;
+                    Guess_Names = 0;
 
                 ReadAssetsHeader RAH = new ReadAssetsHeader(info);
                 RAH.Read(fs, info);
 
                 for (int i = 0; i < RAH.FILES; i++)
                 {
-                    ReadFilesIndex RFI = new ReadFilesIndex(RAH, STARTPOS, i, info);
+                    ReadFilesIndex RFI = new ReadFilesIndex(RAH, Guess_Names, i, info);
                     long GoToPath = RFI.Read(fs);
                     FileStream fsr = new FileStream(arg + "/" + RFI.FileName, FileMode.Create, FileAccess.Write);
                     BinaryWriter bw = new BinaryWriter(fsr);

@@ -16,9 +16,9 @@ namespace Unity4Read
         public String INFO;
         StreamWriter info;
 
-        public ReadAssetsHeader(StreamWriter INFO)
+        public ReadAssetsHeader(StreamWriter _info)
         {
-            info = INFO;
+            info = _info;
         }
 
         public void Read(FileStream fs, StreamWriter info)
