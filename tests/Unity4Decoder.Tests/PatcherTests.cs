@@ -12,7 +12,6 @@ namespace Unity4Decoder.Tests
         const string Xml = "Public/Localization/english/ED_Localization_Locales.xml";
         static readonly string[] Fonts = { "Loading", "Fontin14", "Fontin14Texture", "Fontin20", "Fontin20Texture", "Minecraftia8", "Minecraftia8HD", "Minecraftia8HDTexture", "Minecraftia8Texture", "Font Texture", "Fontin60", "Fontin60Texture", "gnyrwn971" };
 
-        // 1. the version note
         [Fact]
         public void PrintsTheWholeVersionNote()
         {
@@ -21,7 +20,6 @@ namespace Unity4Decoder.Tests
             Assert.Contains("---버전정보---\n한국어 패치 v2.1\n- Fonts: Fontin\n", patcher.Output);
         }
 
-        // 2. the fonts
         [Fact]
         public void PutsTheBundledFontsInPlaceAndKeepsTheRest()
         {
@@ -37,7 +35,6 @@ namespace Unity4Decoder.Tests
             Assert.Equal(8, fonts);
         }
 
-        // 3. the text
         [Fact]
         public void AppendsTheRowsThatHaveAKoreanValue()
         {
@@ -50,7 +47,6 @@ namespace Unity4Decoder.Tests
                 + "</Datatable>", File.ReadAllText(patcher.Game(Xml)));
         }
 
-        // 4. not in the game's folder
         [Fact]
         public void AsksForTheGameFolderWhenItIsNotThere()
         {
@@ -60,7 +56,7 @@ namespace Unity4Decoder.Tests
             Assert.Equal(0, patcher.ExitCode);
         }
 
-        // Rules: the version 14+ layout, and the older one with Additional_Field set.
+        // The version 14+ layout, and the older one with Additional_Field set.
         [Fact]
         public void BothLayoutsComeBackEntryForEntry()
         {
@@ -72,7 +68,7 @@ namespace Unity4Decoder.Tests
             Assert.Equal(2, AssertPatched(Patcher.Built("data/additional_field.assets"), patcher.Game(Assets + "3.assets")));
         }
 
-        // Rules: where a name is found, and how it is made fit for a file name.
+        // Where a name is found, and how it is made fit for a file name.
         [Fact]
         public void NamesTheUnpackedFiles()
         {
